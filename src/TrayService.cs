@@ -59,7 +59,7 @@ public sealed class TrayService : IDisposable
             if (_userDisconnect is not null)
                 await _userDisconnect();
             else
-                await WireGuardHelper.DisconnectAsync(waitUntilDown: true);
+                await WireGuardHelper.DisconnectAsync();
             _icon.ShowBalloonTip(2000, "VektorVPN", "VPN отключён", Forms.ToolTipIcon.Info);
         }
         catch (Exception ex)
@@ -105,7 +105,7 @@ public sealed class TrayService : IDisposable
                 if (_userDisconnect is not null)
                     await _userDisconnect();
                 else
-                    await WireGuardHelper.DisconnectAsync(waitUntilDown: true);
+                    await WireGuardHelper.DisconnectAsync();
             }
             catch (Exception ex)
             {
