@@ -10,12 +10,16 @@ public static class ApiConnection
         "http://203.0.113.10:8000",
     ];
 
+    /// <summary>VPNAPP_API_URL, read at each use, replaces the built-in addresses.</summary>
+    private static string[] BaseUrls =>
+        Environment.GetEnvironmentVariable("VPNAPP_API_URL") is { Length: > 0 } url ? [url] : ApiUrls;
+
     public static string? LastWorkingBaseUrl { get; private set; }
 
     public static async Task<ApiClient> CreateAsync()
     {
         Exception? last = null;
-        foreach (var url in ApiUrls)
+        foreach (var url in BaseUrls)
         {
             try
             {
@@ -78,7 +82,7 @@ public static class ApiConnection
 
         Add(ResolveDownloadUrl(info));
         Add(info.DownloadUrl);
-        foreach (var baseUrl in ApiUrls)
+        foreach (var baseUrl in BaseUrls)
             Add(baseUrl.TrimEnd('/') + "/downloads/VpnSetup.exe");
 
         return urls;
