@@ -60,7 +60,6 @@ public static class KillSwitch
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
             });
             if (process is null)
                 throw new InvalidOperationException("процесс не запущен");
