@@ -112,7 +112,7 @@ public sealed class ApiClient : IDisposable
             return JsonSerializer.Deserialize<T>(content, _json)
                 ?? throw new InvalidOperationException("Empty response");
         }
-        catch (Exception ex) when (ex is not HttpRequestException)
+        catch (Exception ex)
         {
             throw WrapNetworkError(ex);
         }
@@ -130,7 +130,7 @@ public sealed class ApiClient : IDisposable
             return JsonSerializer.Deserialize<T>(result, _json)
                 ?? throw new InvalidOperationException("Empty response");
         }
-        catch (Exception ex) when (ex is not HttpRequestException)
+        catch (Exception ex)
         {
             throw WrapNetworkError(ex);
         }
@@ -143,7 +143,7 @@ public sealed class ApiClient : IDisposable
             var response = await _http.DeleteAsync(path);
             await EnsureSuccess(response);
         }
-        catch (Exception ex) when (ex is not HttpRequestException)
+        catch (Exception ex)
         {
             throw WrapNetworkError(ex);
         }
@@ -160,7 +160,7 @@ public sealed class ApiClient : IDisposable
             var response = await _http.SendAsync(request);
             await EnsureSuccess(response);
         }
-        catch (Exception ex) when (ex is not HttpRequestException)
+        catch (Exception ex)
         {
             throw WrapNetworkError(ex);
         }

@@ -7,7 +7,7 @@ public static class ApiConnection
     private static readonly string[] ApiUrls =
     [
         "https://vpn-service.example",
-        "http://203.0.113.10:8000",
+        "https://203.0.113.10:8000",
     ];
 
     /// <summary>VPNAPP_API_URL, read at each use, replaces the built-in addresses.</summary>
@@ -21,15 +21,17 @@ public static class ApiConnection
         Exception? last = null;
         foreach (var url in BaseUrls)
         {
+            ApiClient? client = null;
             try
             {
-                var client = new ApiClient(url);
+                client = new ApiClient(url);
                 await client.GetPublicInfoAsync();
                 LastWorkingBaseUrl = url.TrimEnd('/');
                 return client;
             }
             catch (Exception ex)
             {
+                client?.Dispose();
                 last = ex;
             }
         }

@@ -447,7 +447,7 @@ public partial class MainWindow
                 _isConnecting = false;
                 UpdateConnectionUi();
             }
-        }).Task;
+        }).Task.Unwrap();
     }
 
     private static void SetActiveNav(Button button, bool active) =>
@@ -1638,6 +1638,7 @@ public partial class MainWindow
 
         SetAuthBusy(true, isRegister ? Strings.Get("login.busy_register") : Strings.Get("login.busy_signin"));
         StatusText.Text = isRegister ? Strings.Get("status.registering") : Strings.Get("status.signing_in");
+        string? hint = null;
         try
         {
             _api?.Dispose();
@@ -1656,7 +1657,7 @@ public partial class MainWindow
                 {
                     OtpLabel.Visibility = Visibility.Visible;
                     OtpBox.Visibility = Visibility.Visible;
-                    AuthHintText.Text = Strings.Get("login.otp_hint");
+                    hint = Strings.Get("login.otp_hint");
                     ErrorText.Text = Strings.Get("login.otp_required");
                     return;
                 }
@@ -1694,7 +1695,7 @@ public partial class MainWindow
         }
         finally
         {
-            SetAuthBusy(false);
+            SetAuthBusy(false, hint);
         }
     }
 

@@ -65,12 +65,15 @@ public static class OpenVpnHelper
 
     public static Task DisconnectAsync()
     {
+        Exception? failure = null;
         foreach (var proc in Process.GetProcessesByName("openvpn"))
         {
-            // Kill failures are swallowed so one inaccessible process does not stop the rest being
-            // terminated.
-            try { proc.Kill(); } catch { /* ignore */ }
+            // One inaccessible process does not stop the rest being terminated; the first failure
+            // is reported once all have been tried.
+            try { proc.Kill(); } catch (Exception ex) { failure ??= ex; }
         }
-        return Task.CompletedTask;
+        return failure is null
+            ? Task.CompletedTask
+            : Task.FromException(new InvalidOperationException("VPN не отключился. Перезапустите CyreTor от администратора.", failure));
     }
 }

@@ -70,6 +70,9 @@ public partial class PaymentWindow : Window
 
         // The window stays open while activation polls, up to about 30 s.
         PaymentSucceeded = await _tryActivateAsync();
+        // The user may have closed the window while activation ran; a closed dialog takes no result.
+        if (!IsVisible)
+            return;
         DialogResult = PaymentSucceeded;
         Close();
     }

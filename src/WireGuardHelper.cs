@@ -172,6 +172,8 @@ public static class WireGuardHelper
         AppLog.Service($"installtunnelservice · {WireGuardConfigPath}");
         await RunHiddenProcessAsync(wg, $"/installtunnelservice \"{WireGuardConfigPath}\"");
         await WaitForTunnelStateAsync(TunnelState.Running, TimeSpan.FromSeconds(20));
+        if (!IsTunnelRunning())
+            throw new InvalidOperationException("VPN не подключился: служба туннеля не запустилась за 20 секунд.");
         AppLog.Tunnel("Туннель запущен");
         AppLog.Service("Служба WireGuardTunnel$MyVpnTunnel запущена");
     }
@@ -327,12 +329,15 @@ public static class WireGuardHelper
         if (process is null)
             throw new InvalidOperationException("Не удалось запустить WireGuard");
 
-        await process.WaitForExitAsync();
-        string err = await process.StandardError.ReadToEndAsync();
-        AppLog.Service($"Процесс завершён · {Path.GetFileName(exe)} · код {process.ExitCode}" +
-            (string.IsNullOrWhiteSpace(err) ? "" : " · " + err.Trim()));
+        using (process)
+        {
+            await process.WaitForExitAsync();
+            string err = await process.StandardError.ReadToEndAsync();
+            AppLog.Service($"Процесс завершён · {Path.GetFileName(exe)} · код {process.ExitCode}" +
+                (string.IsNullOrWhiteSpace(err) ? "" : " · " + err.Trim()));
 
-        if (failOnNonZeroExit && process.ExitCode != 0)
-            throw new InvalidOperationException($"WireGuard завершился с кодом {process.ExitCode}");
+            if (failOnNonZeroExit && process.ExitCode != 0)
+                throw new InvalidOperationException($"WireGuard завершился с кодом {process.ExitCode}");
+        }
     }
 }

@@ -150,5 +150,16 @@ public class ApiJobsTests(StubApi stub) : IClassFixture<StubApi>
         Assert.Equal(stub.Server.BaseUrl + "/files/VpnSetup.exe?v=2", moved);
 
         Assert.Equal([stub.Server.BaseUrl + "/downloads/VpnSetup.exe"], ApiConnection.GetDownloadUrls(info));
+
+        // Without the setting the built-in addresses, which sign-in also tries, are all HTTPS.
+        Environment.SetEnvironmentVariable("VPNAPP_API_URL", null);
+        try
+        {
+            Assert.All(ApiConnection.GetDownloadUrls(new PublicInfo()), url => Assert.StartsWith("https://", url));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VPNAPP_API_URL", stub.Server.BaseUrl);
+        }
     }
 }
