@@ -7,10 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
 using Path = System.IO.Path;
 
 namespace VpnApp;
@@ -148,7 +146,7 @@ public partial class MainWindow
         };
     }
 
-    private async System.Threading.Tasks.Task RefineLanguageFromIpAsync()
+    private async Task RefineLanguageFromIpAsync()
     {
         // Geo detection applies only on first run or while the language has not been picked by
         // hand. SaveSettings_Click clears LanguageAuto on a manual choice.
@@ -482,7 +480,7 @@ public partial class MainWindow
     /// Uses the public info call that needs no token, so it works before login. The payment buttons
     /// are updated even when the call fails.
     /// </summary>
-    private async System.Threading.Tasks.Task CheckUpdatesAndPaymentAsync()
+    private async Task CheckUpdatesAndPaymentAsync()
     {
         try
         {
@@ -598,7 +596,7 @@ public partial class MainWindow
     /// Any failure, including a network error, drops the session and returns to the login panel.
     /// The token file is not deleted.
     /// </summary>
-    private async System.Threading.Tasks.Task RefreshUserAsync()
+    private async Task RefreshUserAsync()
     {
         if (_api is null)
             return;
@@ -652,7 +650,7 @@ public partial class MainWindow
     /// The caller must have set _api. The layout switches first, so the window is already in main
     /// mode while the subscription request runs.
     /// </summary>
-    private async System.Threading.Tasks.Task ShowMainPanelAsync(UserInfo user)
+    private async Task ShowMainPanelAsync(UserInfo user)
     {
         // Auto sizing and the login caps must go first, otherwise the 780×680 size below would be
         // held to 440×520 or replaced by the content size.
@@ -831,7 +829,7 @@ public partial class MainWindow
     /// effect until _api exists. AppUiFlags.HidePaymentUi overrides everything except the activate
     /// buttons.
     /// </summary>
-    private async System.Threading.Tasks.Task UpdatePaymentButtonsAsync()
+    private async Task UpdatePaymentButtonsAsync()
     {
         if (_api is null)
             return;
@@ -934,7 +932,7 @@ public partial class MainWindow
     /// <summary>
     /// Uses the cached public info when present and asks the server only otherwise.
     /// </summary>
-    private async System.Threading.Tasks.Task LoadPlansUiAsync()
+    private async Task LoadPlansUiAsync()
     {
         PlansCaptionText.Text = Strings.Get("plans.caption");
         try
@@ -978,7 +976,7 @@ public partial class MainWindow
     /// Both plan buttons start the same checkout. Stripe is preferred when both providers are on,
     /// and YooKassa is given the "any" method.
     /// </summary>
-    private async System.Threading.Tasks.Task BuyPlanAsync()
+    private async Task BuyPlanAsync()
     {
         if (_api is null)
             return;
@@ -986,7 +984,7 @@ public partial class MainWindow
         try
         {
             var info = _publicInfo ?? await _api.GetPublicInfoAsync();
-            System.Func<System.Threading.Tasks.Task<string>> create;
+            Func<Task<string>> create;
             if (info.StripeEnabled)
                 create = _api.CreateCheckoutAsync;
             else if (info.YookassaEnabled)
@@ -1100,7 +1098,7 @@ public partial class MainWindow
         _ = Load2FaStatusAsync();
     }
 
-    private async System.Threading.Tasks.Task Load2FaStatusAsync()
+    private async Task Load2FaStatusAsync()
     {
         if (_api is null)
             return;
@@ -1118,7 +1116,7 @@ public partial class MainWindow
     /// <summary>
     /// Port forwards load only with an active subscription; otherwise the list keeps what it had.
     /// </summary>
-    private async System.Threading.Tasks.Task LoadPortForwardsAsync()
+    private async Task LoadPortForwardsAsync()
     {
         if (_api is null || !IsSubscriptionActive())
             return;
@@ -1259,7 +1257,7 @@ public partial class MainWindow
     /// Same local cleanup as Logout_Click but without stopping the tunnel. The awaited completed
     /// task only keeps the async signature.
     /// </summary>
-    private async System.Threading.Tasks.Task Logout_Click_InternalAsync()
+    private async Task Logout_Click_InternalAsync()
     {
         var tokenPath = Path.Combine(WireGuardHelper.ConfigDirectory, "token.txt");
         if (File.Exists(tokenPath))
@@ -1270,7 +1268,7 @@ public partial class MainWindow
         _trafficMonitor.OnDisconnected();
         ShowLoginPanel();
         StatusText.Text = Strings.Get("status.disconnected");
-        await System.Threading.Tasks.Task.CompletedTask;
+        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -1377,7 +1375,7 @@ public partial class MainWindow
     /// A checkout that is not confirmed right away starts polling, so a payment completed later is
     /// picked up within about 2 minutes.
     /// </summary>
-    private async System.Threading.Tasks.Task OpenCheckoutAsync(Func<System.Threading.Tasks.Task<string>> createCheckout)
+    private async Task OpenCheckoutAsync(Func<Task<string>> createCheckout)
     {
         if (_api is null)
             return;
@@ -1433,7 +1431,7 @@ public partial class MainWindow
     /// An empty list or a failed request leaves one fallback entry with Id 1, so the combo always
     /// has a selection.
     /// </summary>
-    private async System.Threading.Tasks.Task LoadServersAsync()
+    private async Task LoadServersAsync()
     {
         if (_api is null)
             return;
@@ -1622,7 +1620,7 @@ public partial class MainWindow
     /// <summary>
     /// Each attempt disposes the previous connection and creates a new one.
     /// </summary>
-    private async System.Threading.Tasks.Task AuthAsync(bool isRegister)
+    private async Task AuthAsync(bool isRegister)
     {
         ErrorText.Text = "";
         AuthHintText.Text = "";
@@ -1766,7 +1764,7 @@ public partial class MainWindow
         }
     }
 
-    private async System.Threading.Tasks.Task UserDisconnectVpnAsync()
+    private async Task UserDisconnectVpnAsync()
     {
         if (!VpnSession.IsRunning(_settings))
             return;
@@ -1831,7 +1829,7 @@ public partial class MainWindow
 
             // Keeps _isConnecting set for another 1.5 s so the 2-second status timer does not
             // repaint the button while the tunnel settles.
-            await System.Threading.Tasks.Task.Delay(1500);
+            await Task.Delay(1500);
         }
         catch (Exception ex)
         {
@@ -1883,7 +1881,7 @@ public partial class MainWindow
     /// Tries the two services in order with a 10-second timeout each, so the worst case is about 20
     /// seconds. Returns null if both fail.
     /// </summary>
-    private static async System.Threading.Tasks.Task<string?> FetchPublicIpAsync()
+    private static async Task<string?> FetchPublicIpAsync()
     {
         using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         foreach (var url in new[] { "https://api.ipify.org", "https://ifconfig.me/ip" })
@@ -1903,7 +1901,7 @@ public partial class MainWindow
         return null;
     }
 
-    private async System.Threading.Tasks.Task UpdatePublicIpAsync()
+    private async Task UpdatePublicIpAsync()
     {
         StatusText.Text = Strings.Get("status.checking_ip");
         var ip = await FetchPublicIpAsync();

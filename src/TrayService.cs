@@ -12,7 +12,7 @@ public sealed class TrayService : IDisposable
     private readonly Window _window;
     private readonly Action _openSettings;
     private readonly Action _openLogs;
-    private readonly Func<System.Threading.Tasks.Task>? _userDisconnect;
+    private readonly Func<Task>? _userDisconnect;
     private bool _exitRequested;
     private bool _trayHintShown;
 
@@ -20,7 +20,7 @@ public sealed class TrayService : IDisposable
         Window window,
         Action openSettings,
         Action openLogs,
-        Func<System.Threading.Tasks.Task>? userDisconnect = null)
+        Func<Task>? userDisconnect = null)
     {
         _window = window;
         _openSettings = openSettings;
@@ -50,7 +50,7 @@ public sealed class TrayService : IDisposable
         return menu;
     }
 
-    private async System.Threading.Tasks.Task DisconnectFromTrayAsync()
+    private async Task DisconnectFromTrayAsync()
     {
         try
         {
