@@ -50,13 +50,11 @@ public partial class MainWindow
     public MainWindow()
     {
         InitializeComponent();
-        var uiLang = _settings.Language;
         // Anything other than "en" or "ru" falls back to Russian for the strings, while
         // _settings.Language keeps the stored value.
-        Strings.Language = uiLang is "en" or "ru" ? _settings.Language : "ru";
-        var uiTheme = _settings.Theme;
+        Strings.Language = _settings.Language is "en" or "ru" ? _settings.Language : "ru";
         // An unknown theme is replaced with dark before AppTheme.Apply reads it in Loaded.
-        if (uiTheme is not ("light" or "dark"))
+        if (_settings.Theme is not ("light" or "dark"))
             _settings.Theme = "dark";
 
         // The window stays invisible until its first frame has rendered, so the theme and
@@ -857,10 +855,9 @@ public partial class MainWindow
             var info = await _api.GetPublicInfoAsync();
             _publicInfo = info;
             _siteUrl = string.IsNullOrWhiteSpace(info.SiteUrl) ? _siteUrl : info.SiteUrl;
-            var isActive = _subscriptionActive;
 
             // This branch returns without calling UpdateConnectAvailability.
-            if (isActive)
+            if (_subscriptionActive)
             {
                 PayStripeBtn.Visibility = Visibility.Collapsed;
                 PaySbpBtn.Visibility = Visibility.Collapsed;
@@ -911,11 +908,8 @@ public partial class MainWindow
             if (info.PaymentEnabled && !_paymentPolling)
                 RefreshSubBtn.Visibility = Visibility.Visible;
 
-            if (!isActive)
-            {
-                ActivateBtn.Visibility = Visibility.Visible;
-                ActivateBtnHome.Visibility = Visibility.Visible;
-            }
+            ActivateBtn.Visibility = Visibility.Visible;
+            ActivateBtnHome.Visibility = Visibility.Visible;
         }
         catch
         {
@@ -1012,7 +1006,7 @@ public partial class MainWindow
     /// A trailing slash is dropped so that paths like "/privacy" join with exactly one slash.
     /// </summary>
     private string SiteBase => !string.IsNullOrWhiteSpace(_siteUrl)
-        ? _siteUrl!.TrimEnd('/')
+        ? _siteUrl.TrimEnd('/')
         : "https://vpn-portal.example";
 
     private void OpenUrl(string url)
@@ -1722,7 +1716,7 @@ public partial class MainWindow
             MessageBox.Show(
                 string.IsNullOrWhiteSpace(info.LatestVersion)
                     ? Strings.Get("update.no_version_info")
-                    : Strings.Format("update.latest_detail", AppInfo.Version, info.LatestVersion!),
+                    : Strings.Format("update.latest_detail", AppInfo.Version, info.LatestVersion),
                 Strings.Get("about.check_updates"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);

@@ -27,7 +27,7 @@ public static class SmartConnectService
         // their sum.
         var results = await Task.WhenAll(list.Select(async s =>
         {
-            var ms = await ProbeLatencyMsAsync(s.EndpointHost!, DefaultPort, cancellationToken);
+            var ms = await ProbeLatencyMsAsync(s.EndpointHost, DefaultPort, cancellationToken);
             return (Server: s, Ms: ms);
         }));
 
