@@ -1165,7 +1165,7 @@ public partial class MainWindow
         {
             var setup = await _api.Setup2FaAsync();
             // The localized template takes the secret as {0} and the otpauth URI as {1}.
-            TwoFaSecretText.Text = string.Format(Strings.Get("2fa.secret"), setup.Secret, setup.OtpauthUri);
+            TwoFaSecretText.Text = Strings.Format("2fa.secret", setup.Secret, setup.OtpauthUri);
             ErrorText.Text = "";
         }
         catch (Exception ex)
@@ -1340,7 +1340,7 @@ public partial class MainWindow
     {
         var path = AppLog.CreateReport();
         RefreshLogsUi();
-        ErrorText.Text = string.Format(Strings.Get("logs.report_saved"), path);
+        ErrorText.Text = Strings.Format("logs.report_saved", path);
     }
 
     private void OpenLogsFolder_Click(object sender, RoutedEventArgs e)
@@ -1531,7 +1531,7 @@ public partial class MainWindow
             ConnectRingOuter.Stroke = new SolidColorBrush(Color.FromArgb(100, 0, 184, 148));
             ConnectCircle.Effect = new System.Windows.Media.Effects.DropShadowEffect
             {
-                Color = Color.FromRgb(0, 184, 148),
+                Color = Green.Color,
                 BlurRadius = 28,
                 ShadowDepth = 0,
                 Opacity = 0.7,
@@ -1570,7 +1570,7 @@ public partial class MainWindow
         ConnectRingOuter.Stroke = new SolidColorBrush(Color.FromArgb(80, 108, 92, 231));
         ConnectCircle.Effect = new System.Windows.Media.Effects.DropShadowEffect
         {
-            Color = Color.FromRgb(108, 92, 231),
+            Color = Purple.Color,
             BlurRadius = 24,
             ShadowDepth = 0,
             Opacity = 0.55,
@@ -1675,7 +1675,7 @@ public partial class MainWindow
             await RefreshUserAsync();
             if (isRegister)
             {
-                StatusText.Text = string.Format(Strings.Get("status.account_created"), email);
+                StatusText.Text = Strings.Format("status.account_created", email);
                 StatusText.Foreground = Green;
                 ErrorText.Text = "";
             }

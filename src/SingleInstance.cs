@@ -15,7 +15,7 @@ public static class SingleInstance
     {
         // The Global\ prefix makes the mutex visible across user sessions; the field keeps it
         // alive for the process lifetime.
-        _mutex = new Mutex(true, @"Global\CyreTor_SingleInstance", out var createdNew);
+        _mutex = new Mutex(true, AppBranding.MutexName, out var createdNew);
         return createdNew;
     }
 
@@ -83,5 +83,5 @@ public static class SingleInstance
     /// </summary>
     private const int SwRestore = 9;
 
-    private const string ShowWindowEventName = @"Global\CyreTor_ShowWindow";
+    private const string ShowWindowEventName = AppBranding.ShowEventName;
 }

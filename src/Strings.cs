@@ -10,7 +10,7 @@ public static class Strings
 
     public static string Get(string key)
     {
-        return Language == "en"
+        return IsEnglish
             ? En.GetValueOrDefault(key, key)
             : Ru.GetValueOrDefault(key, key);
     }

@@ -147,7 +147,7 @@ public sealed class TrafficMonitor
                 continue;
             var desc = ni.Description;
             var name = ni.Name;
-            if (name.Contains("MyVpnTunnel", StringComparison.OrdinalIgnoreCase)
+            if (name.Contains(WireGuardHelper.TunnelName, StringComparison.OrdinalIgnoreCase)
                 || desc.Contains("WireGuard", StringComparison.OrdinalIgnoreCase))
                 return ni;
         }

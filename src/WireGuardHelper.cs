@@ -8,8 +8,8 @@ namespace VpnApp;
 
 public static class WireGuardHelper
 {
-    private const string TunnelName = "MyVpnTunnel";
-    private const string ServiceName = "WireGuardTunnel$MyVpnTunnel";
+    internal const string TunnelName = "MyVpnTunnel";
+    private const string ServiceName = "WireGuardTunnel$" + TunnelName;
 
     private enum TunnelState
     {
@@ -29,9 +29,9 @@ public static class WireGuardHelper
             "WireGuard",
             "Configurations");
 
-    public static string ConfigPath => Path.Combine(ConfigDirectory, "MyVpnTunnel.conf");
+    public static string ConfigPath => Path.Combine(ConfigDirectory, TunnelName + ".conf");
 
-    public static string WireGuardConfigPath => Path.Combine(WireGuardConfigDirectory, "MyVpnTunnel.conf");
+    public static string WireGuardConfigPath => Path.Combine(WireGuardConfigDirectory, TunnelName + ".conf");
 
     public static string? FindWireGuardExe()
     {
