@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace VpnApp;
 
 /// <summary>Unified VPN connect/disconnect for WireGuard and OpenVPN.</summary>

@@ -91,10 +91,6 @@ public static class WireGuardHelper
                 _ => TunnelState.Stopped,
             };
         }
-        catch (InvalidOperationException)
-        {
-            return HasActiveTunnelAdapter() ? TunnelState.Running : TunnelState.Absent;
-        }
         catch
         {
             return HasActiveTunnelAdapter() ? TunnelState.Running : TunnelState.Absent;
@@ -150,7 +146,7 @@ public static class WireGuardHelper
         EnsureAdmin();
 
         var wg = FindWireGuardExe()
-            ?? throw new InvalidOperationException($"WireGuard не найден. Запусти: scripts\\setup-wireguard-bundle.ps1");
+            ?? throw new InvalidOperationException("WireGuard не найден. Запусти: scripts\\setup-wireguard-bundle.ps1");
 
         if (!File.Exists(WireGuardConfigPath))
             throw new InvalidOperationException("Конфиг не найден. Сначала нажми «Подключить».");
